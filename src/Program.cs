@@ -115,6 +115,7 @@ namespace FTM.Convert_32bit
 				}
 				else
 				{
+					_inVersion = _inVersion ?? DbProviderFactory.Default.GetFileDescriptor(_inFile);
 					// Mac files are routed from the Windows version that FileConverterMac1Win or
 					// FileConverterMac2Win produces, because the chain starts after that Mac step.
 					FileDescriptor sv = _inVersion; // We're not a CompoundConverter, so we need the right sv
