@@ -155,7 +155,7 @@ namespace FTM.Convert_32bit
 							"Conversion starting at {3} for file '{0}' from version {1} to version {2}",
 							Path.GetFileName(_inFile), _inVersion, _outVersion, DateTime.Now));
 
-						FileConverter.ActionBeforeConvert fixBeforeConvert = _fixBeforeConvert ?
+						FileConverter.ActionBeforeConvert actionBeforeConvert = _fixBeforeConvert ?
 							FileConverter.ActionBeforeConvert.VerifyAndFix : FileConverter.ActionBeforeConvert.Verify;
 						if (_inVersion.Platform == FileDescriptor.PLATFORM_TYPE_MAC)
 						{
@@ -171,7 +171,7 @@ namespace FTM.Convert_32bit
 							mc.Convert(_outFile); // No integrity checks from Mac to Win; done in this conversion (or Creates an empty sqliteFile)
 						}
 
-						converter.Convert(_outFile, fixBeforeConvert);
+						converter.Convert(_outFile, actionBeforeConvert);
 
 						Trace.WriteLine(string.Format("Conversion complete for file '{0}'", Path.GetFileName(_inFile)));
 						sw.Stop();
